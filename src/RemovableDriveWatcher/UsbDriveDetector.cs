@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Management;
+using Engine.Win.ipc.Antivirus;
+using Utilizr.Async;
+using Utilizr.Logging;
+
+namespace Engine.Win.RemovableDriveWatcher
+{
+    public class UsbDriveDetector
+    {
+        public event EventHandler<RemovableDriveConnectedEventArgs> DriveInserted;
+
+        private const int NOTIFICATION_DELAY = 10000;
+
+        public UsbDriveDetector()
+        {
+            UsbDrives = GetAvailableUsbDrives();
+        }
+
+        private ManagementObject GetFirst(ManagementObjectSearcher searcher)
+        {
+            foreach (ManagementObject queryObj in searcher.Get())
+            {
+                return queryObj;
+            }
+
+            return null;
+        }
+
+        public List<UsbDrive> GetAvailableUsbDrives()
+        {
+            var result = new List<UsbDrive>();
+            var searchAll = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
+            foreach (ManagementObject queryObj in searchAll.Get())
+            {
+                var searcher = new ManagementObjectSearcher(
+                    string.Format("ASSOCIATORS OF {{{0}}} WHERE AssocClass = Win32_DiskDriveToDiskPartition",
+                        queryObj["DeviceID"]));
+                var drive = GetFirst(searcher);
+
+                if (drive != null)
+                {
+                    //Get Removable Disk Drive
+                    var searcher1 = new ManagementObjectSearcher(
+                        string.Format(
+                            "ASSOCIATORS OF {{{0}}} WHERE ResultClass = Win32_LogicalDisk",
+                            drive["DeviceID"]));
+                    var logicalDrive = GetFirst(searcher1);
+
+                    if (logicalDrive != null)
+                    {
+                        var d = new UsbDrive(logicalDrive["Name"].ToString());
+                        d.Model = queryObj["Model"].ToString();
+                        result.Add(d);
+                    }
+                }
+            }
+
+            return result;
+        }
+
+        public void SubscribeToInsertion()
+        {
+            // watch for usb drives
+            var watcher = new ManagementOperationObserver();
+
+            var options = new ConnectionOptions();
+            options.EnablePrivileges = true;
+            var scope = new ManagementScope("root\\CIMV2", options);
+            var query = new WqlEventQuery();
+            query.EventClassName = "__InstanceCreationEvent";
+            query.WithinInterval = new TimeSpan(0, 0, 1);
+            query.Condition = @"TargetInstance ISA 'Win32_DiskDrive'";
+            var etv = new ManagementEventWatcher(scope, query);
+
+            try
+            {
+                etv.EventArrived += new EventArrivedEventHandler(DriveInsertEvent);
+                etv.Start();
+            }
+            catch (Exception ex)
+            {
+                Log.Exception(ex);
+                etv.Stop();
+            }
+        }
+
+        private void DriveInsertEvent(object sender, EventArrivedEventArgs e)
+        {
+            AsyncHelper.BeginExecute(new Utilizr.Async.Action(() =>
+            {
+                Sleeper.Sleep(NOTIFICATION_DELAY);
+
+                try
+                {
+                    var drives = GetAvailableUsbDrives();
+
+                    var newDrive = drives.FirstOrDefault((d) => !UsbDrives.Any(x => x.Name == d.Name));
+
+                    if (newDrive != null)
+                    {
+                        OnDriveInserted(newDrive.Name + System.IO.Path.DirectorySeparatorChar, newDrive.Model);
+                    }
+
+                    UsbDrives = drives;
+
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex);
+                }
+            }), null, false);
+        }
+
+        protected virtual void OnDriveInserted(string path, string model)
+        {
+            this.DriveInserted?.Invoke(this, new RemovableDriveConnectedEventArgs() { Path = path, Model = model });
+        }
+
+        public List<UsbDrive> UsbDrives { get; set; }
+
+
+    }
+}
