@@ -24,6 +24,15 @@ namespace Engine.Win
         /// </summary>
         public static ManualResetEvent ServiceRestarting = new ManualResetEvent(true);
         internal static readonly string ServiceName = SSCore.SSApp.Instance.ServiceName;
+        public const string DUPLEX_URI = "net.pipe://localhost/jdiss/";
+        public const string PROTECTED_PROCESS_SERVICE_URL = "jdiprotectedprocessservice";
+        public const string SS_APP_SERVICE_URL = "jdissappservice";
+        public const string ANTIVIRUS_SERVICE_URL = "jdiantivirusservice";
+        public const string APPLICATIONS_SERVICE_URL = "jdiapplicationsservice";
+        public const string JUNK_SHREDDER_SERVICE_URL = "jdijunkshredderservice";
+        public const string STR_PRG_SERVICE_URL = "jdistartupprogramsservice";
+        public const string VPN_SERVICE_URL = "jdivpnservice";
+        public const string URL_BLOCKER_SERVICE_URL = "jdiurlblockerservice";
 
         private static bool IsInstalled()
         {
@@ -176,12 +185,11 @@ namespace Engine.Win
                     Log.Exception(ServiceName, "Error ensuring stopped service", ex);
                 }
             }
-            // This logs "running" even though the loop ensured the service stopped.
-            Log.Info(ServiceName, $"Ensured running service. {GetServiceStatus()}");
+            Log.Info(ServiceName, $"Ensured stopped service. {GetServiceStatus()}");
         }
 
 
-        public static void RestartService(Action action, bool forceNoClientDelay = false, bool openInSystemTrayOnly = true)
+        public static void RestartService(System.Action action, bool forceNoClientDelay = false, bool openInSystemTrayOnly = true)
         {
             // Tell anyone listening to wait for us to restart the service
             ServiceRestarting.Reset();

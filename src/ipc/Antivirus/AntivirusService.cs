@@ -24,9 +24,11 @@ using ProtectedAPC;
 using SSCore.User;
 using Utilizr.IPC;
 using Utilizr;
+using RemediationSDK = AviraLib.RemediationSDK;
 
 namespace Engine.Win.ipc.Antivirus
 {
+    using SSApp = SSCore.SSApp;
     public class AntivirusService : IAntivirusService, IDuplexService, IAuthenticatedService
     {
         private static string _logCat = Constants.ANTIVIRUS_SERVICE_LOGCAT;
@@ -1031,7 +1033,7 @@ namespace Engine.Win.ipc.Antivirus
             return _onDemandScanManager?.HasAnyItemsFound() ?? false;
         }
 
-        public async Task ClearOnDemandItemsFound(Guid guid)
+        public void ClearOnDemandItemsFound(Guid guid)
         {
             _onDemandScanManager?.ClearOnDemandItemsFound(guid);
         }

@@ -1,0 +1,7 @@
+namespace Engine.Win.ipc.VPN
+{
+    public class VpnServiceCallbacks : IVpnServiceCallbacks
+    {
+        public static VpnServiceCallbacks Instance { get; } = new VpnServiceCallbacks();
+    }
+}
