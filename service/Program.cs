@@ -44,17 +44,7 @@ namespace Engine.Service
             using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, stop))
             using (PosixSignalRegistration.Create(PosixSignal.SIGINT, stop))
             {
-                var hosts = new IDisposable[]
-                {
-                    Serve<IAntivirusServiceCallbacks>(new AntivirusService(), ServiceUtil.ANTIVIRUS_SERVICE_URL),
-                    Serve<IProtectedProcessServiceCallbacks>(new ProtectedProcessService(), ServiceUtil.PROTECTED_PROCESS_SERVICE_URL),
-                    Serve<ISSAppServiceCallbacks>(new SSAppService(), ServiceUtil.SS_APP_SERVICE_URL),
-                    Serve<IApplicationsServiceCallbacks>(new ApplicationsService(), ServiceUtil.APPLICATIONS_SERVICE_URL),
-                    Serve<IJunkShredderServiceCallbacks>(new JunkShredderService(), ServiceUtil.JUNK_SHREDDER_SERVICE_URL),
-                    Serve<IStartupProgramServiceCallbacks>(new StartupProgramsService(), ServiceUtil.STR_PRG_SERVICE_URL),
-                    Serve<IVpnServiceCallbacks>(new VpnService(), ServiceUtil.VPN_SERVICE_URL),
-                    Serve<IUrlBlockerServiceCallbacks>(new UrlBlockerService(), ServiceUtil.URL_BLOCKER_SERVICE_URL),
-                };
+                var hosts = StartServices();
                 Log.Info(LOG_CAT, "Engine services listening");
                 ServiceMutex.ServiceRunning.Set();
 
@@ -74,6 +64,24 @@ namespace Engine.Service
             }
             Log.Info(LOG_CAT, "Engine stopped");
             return 0;
+        }
+
+        /// <summary>
+        /// Creates the engine's services and serves each on its address.
+        /// </summary>
+        public static IDisposable[] StartServices()
+        {
+            return new IDisposable[]
+            {
+                Serve<IAntivirusServiceCallbacks>(new AntivirusService(), ServiceUtil.ANTIVIRUS_SERVICE_URL),
+                Serve<IProtectedProcessServiceCallbacks>(new ProtectedProcessService(), ServiceUtil.PROTECTED_PROCESS_SERVICE_URL),
+                Serve<ISSAppServiceCallbacks>(new SSAppService(), ServiceUtil.SS_APP_SERVICE_URL),
+                Serve<IApplicationsServiceCallbacks>(new ApplicationsService(), ServiceUtil.APPLICATIONS_SERVICE_URL),
+                Serve<IJunkShredderServiceCallbacks>(new JunkShredderService(), ServiceUtil.JUNK_SHREDDER_SERVICE_URL),
+                Serve<IStartupProgramServiceCallbacks>(new StartupProgramsService(), ServiceUtil.STR_PRG_SERVICE_URL),
+                Serve<IVpnServiceCallbacks>(new VpnService(), ServiceUtil.VPN_SERVICE_URL),
+                Serve<IUrlBlockerServiceCallbacks>(new UrlBlockerService(), ServiceUtil.URL_BLOCKER_SERVICE_URL),
+            };
         }
 
         private static IDisposable Serve<TCallbacks>(object service, string url) where TCallbacks : class

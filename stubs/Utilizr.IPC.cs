@@ -1,9 +1,10 @@
-// Stand-in for the maker's Utilizr.IPC library: duplex services over named pipes (Unix sockets
-// here) with StreamJsonRpc, token authentication, callback subscribers, and the Windows session
-// tokens of a caller.
+// Stand-in for the maker's Utilizr.IPC library: duplex services over named pipes (Unix sockets in
+// the data directory here) with StreamJsonRpc, token authentication, callback subscribers, and the
+// Windows session tokens of a caller.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -14,6 +15,7 @@ using Newtonsoft.Json.Converters;
 using StreamJsonRpc;
 using UiPath.CoreIpc;
 using Utilizr.Extensions;
+using Utilizr.Info;
 using Utilizr.Logging;
 
 namespace Utilizr.IPC
@@ -46,9 +48,14 @@ namespace Utilizr.IPC
 
     internal static class Pipes
     {
+        /// <summary>
+        /// The pipe (a Unix socket here) lives in the data directory, so engines with different
+        /// data directories do not meet.
+        /// </summary>
         public static string NameFor(string uri)
         {
-            return new string(uri.Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
+            var name = new string(new Uri(uri).AbsolutePath.Trim('/').Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
+            return Path.Combine(AppInfo.DataDirectory, name);
         }
 
         public static JsonMessageFormatter Formatter(Connection boundTo = null)
