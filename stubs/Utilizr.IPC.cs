@@ -195,6 +195,7 @@ namespace Utilizr.IPC
         private readonly string _pipeName;
         private readonly TCallbacks _callbacks;
         private readonly object _lock = new object();
+        private NamedPipeClientStream _pipe;
         private JsonRpc _rpc;
         private TService _client;
 
@@ -213,7 +214,7 @@ namespace Utilizr.IPC
             {
                 lock (_lock)
                 {
-                    if (_rpc == null || _rpc.IsDisposed || _rpc.Completion.IsCompleted)
+                    if (_pipe?.IsConnected != true)
                     {
                         Connect();
                     }
@@ -236,6 +237,7 @@ namespace Utilizr.IPC
                 Disconnected?.Invoke(this, EventArgs.Empty);
             };
             rpc.StartListening();
+            _pipe = pipe;
             _rpc = rpc;
             ((IDuplexService)_client).RegisterForCallbacks(new Message()).Wait();
             Connected?.Invoke(this, EventArgs.Empty);
