@@ -47,6 +47,7 @@ namespace Engine.Service
                 var hosts = StartServices();
                 Log.Info(LOG_CAT, "Engine services listening");
                 ServiceMutex.ServiceRunning.Set();
+                ServiceController.ReportRunning(SSCore.SSApp.Instance.ServiceName);
 
                 if (args.Contains("--no-client-delay") || !stopping.WaitOne(CLIENT_DELAY_MS))
                 {

@@ -1,6 +1,7 @@
 // Stand-in for the Windows service manager (System.ServiceProcess): an installed service is a JSON
 // file in the "services" folder of the data directory holding its program, fixed arguments and
-// the id of its running process; a started service is that program run as a detached process.
+// the id of its running process; a started service is that program run as a detached process,
+// pending until the program reports that it runs.
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,7 @@ namespace System.ServiceProcess
     public enum ServiceControllerStatus
     {
         Stopped = 1,
+        StartPending = 2,
         Running = 4
     }
 
@@ -43,6 +45,8 @@ namespace System.ServiceProcess
 
         private static string EntryPath(string serviceName) => Path.Combine(Folder, serviceName + ".json");
 
+        private static string RunningPath(string serviceName) => Path.Combine(Folder, serviceName + ".running");
+
         public static ServiceController[] GetServices()
         {
             return Directory.Exists(Folder)
@@ -62,6 +66,18 @@ namespace System.ServiceProcess
         public static void Uninstall(string serviceName)
         {
             File.Delete(EntryPath(serviceName));
+            File.Delete(RunningPath(serviceName));
+        }
+
+        /// <summary>
+        /// Called by a service program once it serves, as a Windows service reports that it runs.
+        /// </summary>
+        public static void ReportRunning(string serviceName)
+        {
+            if (File.Exists(EntryPath(serviceName)))
+            {
+                File.WriteAllText(RunningPath(serviceName), Environment.ProcessId.ToString());
+            }
         }
 
         public ServiceControllerStatus Status
@@ -69,14 +85,19 @@ namespace System.ServiceProcess
             get
             {
                 var pid = Read().Pid;
-                return pid != null && IsAlive(pid.Value) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+                if (pid == null || !IsAlive(pid.Value))
+                {
+                    return ServiceControllerStatus.Stopped;
+                }
+                var running = RunningPath(ServiceName);
+                return File.Exists(running) && File.ReadAllText(running) == pid.ToString() ? ServiceControllerStatus.Running : ServiceControllerStatus.StartPending;
             }
         }
 
         public void Start(string[] args)
         {
             var entry = Read();
-            if (entry.Program == null)
+            if (entry.Program == null || (entry.Pid != null && IsAlive(entry.Pid.Value)))
             {
                 return;
             }
