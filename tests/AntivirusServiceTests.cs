@@ -150,7 +150,7 @@ namespace Engine.Tests
                 r => Assert.Equal(ErrorTypeFlag.LicenceDownloadFailure, r.ErrorFlags));
             Assert.Equal(ErrorTypeFlag.AntivirusEngineNotInitialised, Ask(w => w.EnableRealtimeScanner(true, false, false)).ErrorFlags);
             Assert.Equal(ErrorTypeFlag.AntivirusEngineNotInitialised, Ask(w => w.PauseRealtimeScanner(true, false, false)).ErrorFlags);
-            Assert.False(Ask(w => w.IsAntivirusInitialised() || w.IsRealtimeEnabled() || w.HasQuarantineItems() || w.AttemptRepairScan(file) || w.OnDemandItemsFound()));
+            Assert.False(Ask(w => w.IsAntivirusInitialised() || w.IsRealtimeEnabled() || w.HasQuarantineItems() || w.AttemptRepairScan(file) || w.OnDemandItemsFound() || w.IsUpdatingVirusDefinitions()));
             Assert.Empty(Ask(w => w.GetQuarantineItems()));
             Assert.Null(Ask(w => w.MoveFileToQuarantine(new MoveQuarantineArgs { File = file, ThreatName = "t3" })));
             Assert.Null(Ask(w => w.CopyFileToQuarantine(file, "t3", "t3")));
@@ -164,6 +164,7 @@ namespace Engine.Tests
                 svc.Wrapper().AbortParticularScan(scan.ScannerId);
                 svc.Wrapper().AbortAnyScan();
                 svc.Wrapper().ClearOnDemandItemsFound(scan.ScannerId);
+                svc.Wrapper().PerformDefinitionUpdate();
             });
             Assert.False(Ask(w => w.IsAntivirusInitialised()));
             File.Delete(file);

@@ -193,12 +193,13 @@ namespace Engine.Tests
                         svc.Wrapper().RefreshWscState();
                     });
                     Assert.False(TestEngine.WaitFor(() => SecurityCenter.Read() != null, 3000));
+                    TestEngine.Call<IAntivirusService>(svc => svc.Wrapper().TestReloadAntivirusEngine());
+                    Assert.True(TestEngine.WaitFor(() => SecurityCenter.Read() != null));
                 }
                 finally
                 {
                     WSCHelper.IpcResumeForUpdates();
                 }
-                Assert.NotNull(SecurityCenter.Read());
             });
         }
 
