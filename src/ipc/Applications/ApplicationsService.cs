@@ -1,28 +1,9 @@
-using System.Threading;
-using System.Threading.Tasks;
-using UiPath.CoreIpc;
-using Utilizr.Logging;
-
 namespace Engine.Win.ipc.Applications
 {
-    public class ApplicationsService : AuthenticatedService<IApplicationsServiceCallbacks>, IApplicationsService
+    public class ApplicationsService : ScanService<IApplicationsServiceCallbacks>, IApplicationsService
     {
-        private const string LOG_CAT = "ApplicationsService";
-
-        /// <summary>
-        /// Set by the scan while it runs; no scan is started in this part of the engine.
-        /// </summary>
-        private CancellationTokenSource _runningScan;
-
-        public ApplicationsService() : base(LOG_CAT)
+        public ApplicationsService() : base("ApplicationsService")
         {
-        }
-
-        public async Task AbortScan(Message message)
-        {
-            if (!_authenticator.IsAuthenticated(message)) return;
-            Log.Info(LOG_CAT, "AbortScan");
-            _runningScan?.Cancel();
         }
     }
 }

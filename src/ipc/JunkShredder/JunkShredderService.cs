@@ -1,28 +1,9 @@
-using System.Threading;
-using System.Threading.Tasks;
-using UiPath.CoreIpc;
-using Utilizr.Logging;
-
 namespace Engine.Win.ipc.JunkShredder
 {
-    public class JunkShredderService : AuthenticatedService<IJunkShredderServiceCallbacks>, IJunkShredderService
+    public class JunkShredderService : ScanService<IJunkShredderServiceCallbacks>, IJunkShredderService
     {
-        private const string LOG_CAT = "JunkShredderService";
-
-        /// <summary>
-        /// Set by the scan while it runs; no scan is started in this part of the engine.
-        /// </summary>
-        private CancellationTokenSource _runningScan;
-
-        public JunkShredderService() : base(LOG_CAT)
+        public JunkShredderService() : base("JunkShredderService")
         {
-        }
-
-        public async Task AbortScan(Message message)
-        {
-            if (!_authenticator.IsAuthenticated(message)) return;
-            Log.Info(LOG_CAT, "AbortScan");
-            _runningScan?.Cancel();
         }
     }
 }
