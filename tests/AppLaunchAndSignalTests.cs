@@ -82,22 +82,26 @@ namespace Engine.Tests
         }
 
         [Fact]
-        public void SecondProcessSeesTheEngineRunningAndShutsItDown()
+        public void EngineOpensTheAppAtOnceWhenAskedAndASecondProcessSeesItRunningAndShutsItDown()
         {
             ServiceMutex.ServiceRunning.Reset();
+            var record = WriteApp();
             try
             {
                 EngineProcess.Install();
                 var stops = EngineProcess.Stops();
-                ServiceUtil.StartWindowsService(forceNoClientDelay: true);
+                ServiceUtil.StartWindowsService(forceNoClientDelay: true, openInSystemTrayOnly: false);
 
                 Assert.True(ServiceMutex.ServiceRunning.WaitOne(20000));
+                Assert.True(TestEngine.WaitFor(() => File.Exists(record), 4000));
+                Assert.Equal(new[] { "" }, File.ReadAllLines(record));
                 ServiceMutex.ShutdownService.Set();
                 Assert.True(TestEngine.WaitFor(() => !ServiceUtil.IsRunning()));
                 Assert.Equal(stops + 1, EngineProcess.Stops());
             }
             finally
             {
+                File.Delete(AppPath);
                 EngineProcess.Remove();
             }
         }
