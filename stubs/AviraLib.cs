@@ -172,6 +172,8 @@ namespace AviraLib
 
         internal static string DefinitionsFolder => AppInfo.SettingPath("ENGINE_DEFINITIONS_DIR", "definitions");
 
+        private static string SdkSource => AppInfo.SettingPath("ENGINE_SDK_SOURCE", "update-server/sdk");
+
         public static string RemediationLicenceKeyPath => Path.Combine(SdkFolder, "remediation.key");
 
         public static void WipeSDK()
@@ -192,7 +194,7 @@ namespace AviraLib
             {
                 try
                 {
-                    Download(AppInfo.SettingPath("ENGINE_SDK_SOURCE", "update-server/sdk"), SdkFolder, progress, SDKDownloader.SDKStatus.DownloadingSdk);
+                    Download(SdkSource, SdkFolder, progress, SDKDownloader.SDKStatus.DownloadingSdk);
                     if (!downloadOnly && behaviour == DefinitionUpdateBehaviour.Update)
                     {
                         DownloadDefinitions(progress);
@@ -243,7 +245,7 @@ namespace AviraLib
         public static void RefetchEngine()
         {
             WipeSDK();
-            Download(AppInfo.SettingPath("ENGINE_SDK_SOURCE", "update-server/sdk"), SdkFolder, null, SDKDownloader.SDKStatus.DownloadingSdk);
+            Download(SdkSource, SdkFolder, null, SDKDownloader.SDKStatus.DownloadingSdk);
         }
 
         private static void DownloadDefinitions(Action<double, SDKDownloader.SDKStatus> progress)
