@@ -93,7 +93,7 @@ namespace Engine.Tests
                 ServiceUtil.StartWindowsService(forceNoClientDelay: true, openInSystemTrayOnly: false);
 
                 Assert.True(ServiceMutex.ServiceRunning.WaitOne(20000));
-                Assert.True(TestEngine.WaitFor(() => File.Exists(record), 4000));
+                Assert.True(TestEngine.WaitFor(() => File.Exists(record) && File.ReadAllLines(record).Length == 1, 4000));
                 Assert.Equal(new[] { "" }, File.ReadAllLines(record));
                 ServiceMutex.ShutdownService.Set();
                 Assert.True(TestEngine.WaitFor(() => !ServiceUtil.IsRunning()));
