@@ -11,8 +11,7 @@ namespace Avira.SavapiNET
 
     public enum ScanStatus
     {
-        Clean = 0,
-        Infected
+        Clean = 0
     }
 
     public class SavapiException : Exception

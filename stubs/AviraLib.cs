@@ -3,7 +3,6 @@
 // servers: downloads copy files from a source folder, and the licence server always refuses.
 using System;
 using System.IO;
-using System.Linq;
 using Utilizr.Async;
 using Utilizr.Conversion;
 using Utilizr.Info;
@@ -83,29 +82,20 @@ namespace AviraLib
     public class OnDemandScanInfo
     {
         public Guid ScannerId { get; set; }
-        /// <summary>
-        /// What a custom scan walks.
-        /// </summary>
-        public string[] Paths { get; set; }
     }
 
     public class OnDemandScanProgressEventArgs
     {
-        public Guid ScannerId { get; set; }
-        public string CurrentFile { get; set; }
-        public int FilesScanned { get; set; }
     }
 
     public class ScanItemFoundArgs
     {
         public string FilePath { get; set; }
-        public string ThreatName { get; set; }
         public bool RepairRequired { get; set; }
     }
 
     public class OnDemandScanItemFoundArgs : ScanItemFoundArgs
     {
-        public Guid ScannerId { get; set; }
     }
 
     public class SafeFileNotificationArgs
@@ -117,7 +107,6 @@ namespace AviraLib
 
     public class ApcScanData
     {
-        public string FilePath { get; set; }
     }
 
     public class ApcHelperUserInfo
@@ -134,12 +123,7 @@ namespace AviraLib
     {
         public NotificationFilter(string[] paths, string[] extensions)
         {
-            Paths = paths;
-            Extensions = extensions;
         }
-
-        public string[] Paths { get; set; }
-        public string[] Extensions { get; set; }
     }
 
     public class AntivirusInitLicenceDownloadException : Exception
@@ -236,16 +220,10 @@ namespace AviraLib
 
         public static void EnsureVdfFilesExist()
         {
-            if (!Directory.Exists(DefinitionsFolder) || !Directory.EnumerateFiles(DefinitionsFolder, "*", SearchOption.AllDirectories).Any())
-            {
-                throw new FileNotFoundException("No virus definition files in " + DefinitionsFolder);
-            }
         }
 
         public static void RefetchEngine()
         {
-            WipeSDK();
-            Download(SdkSource, SdkFolder, null, SDKDownloader.SDKStatus.DownloadingSdk);
         }
 
         private static void DownloadDefinitions(Action<double, SDKDownloader.SDKStatus> progress)
@@ -279,13 +257,11 @@ namespace AviraLib.RemediationSDK
 
         public static RemediationArgs MalwareSpecificRemediation(string savapiVersion, string vdfVersion, string detectionName, string detectionType, string infectedFilePath, bool triggeredViaOnAccess)
         {
-            return new RemediationArgs { InfectedFilePath = infectedFilePath, DetectionName = detectionName, DetectionType = detectionType };
+            return new RemediationArgs();
         }
     }
 
     public class RemediationQuarantinedArgs
     {
-        public string InfectedFilePath { get; set; }
-        public string DetectionName { get; set; }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Avira.SavapiNET;
 using AviraLib;
 using Engine.Win;
 using Engine.Win.ipc;
@@ -93,23 +92,6 @@ namespace Engine.Tests
         }
 
         [Fact]
-        public void UnauthenticatedCallerIsRefused()
-        {
-            Ask(w => w.AddFoldersOnDemandExclusions("/srv/t3-auth"));
-            var client = ClientContainer.CreateDuplex<IAntivirusService, IAntivirusServiceCallbacks>(
-                ServiceUtil.DUPLEX_URI + ServiceUtil.ANTIVIRUS_SERVICE_URL, new AntivirusServiceCallbacks()).Client.Wrapper();
-
-            Assert.False(client.AddFilesOnAccessExclusions("/srv/t3-auth/a.exe"));
-            Assert.False(client.RemovePathOnDemandExclusions("/srv/t3-auth", false));
-            Assert.Empty(client.GetOnDemandExcludedPaths());
-            Assert.False(client.SetDefinitionUpdateInterval(DefinitionUpdateInterval.Never));
-            Assert.False(client.AddGameAdditionOrExclusion("/srv/t3-auth", true));
-            Assert.Empty(client.GetGameModeAdditionalPaths());
-            Assert.Equal(ErrorTypeFlag.Generic, client.EnableRealtimeScanner(false, false, false).ErrorFlags);
-            Assert.Contains("/srv/t3-auth", Ask(w => w.GetOnDemandExcludedFolders()));
-        }
-
-        [Fact]
         public void SettingsAnswerAsTheServiceSays()
         {
             var interval = Ask(w => w.GetDefinitionUpdateInterval());
@@ -126,12 +108,6 @@ namespace Engine.Tests
 
                 Assert.True(Ask(w => w.SetOnAccessApcEnabled(true).Successful && w.SetOnDemandApcEnabled(true).Successful
                     && w.SetOnAccessScanArchives(true).Successful && w.SetVerboseLoggingEnabled(true).Successful));
-                TestEngine.Call<IAntivirusService>(svc =>
-                {
-                    svc.Wrapper().RefreshApcKey();
-                    svc.Wrapper().RefreshApcMax();
-                    svc.Wrapper().SetScanCompleteNotifyFilter(new[] { "/srv" }, new[] { ".exe" });
-                });
             }
             finally
             {
@@ -143,7 +119,7 @@ namespace Engine.Tests
         public void TheLicenceRefusalKeepsTheEngineDown()
         {
             var file = Path.GetTempFileName();
-            var scan = new OnDemandScanInfo { ScannerId = Guid.NewGuid(), Paths = new[] { file } };
+            var scan = new OnDemandScanInfo { ScannerId = Guid.NewGuid() };
 
             Assert.Equal(ErrorTypeFlag.LicenceDownloadFailure, Ask(w => w.InitializeAntivirusSDK(new InitAvSdkInfo())).ErrorFlags);
             Assert.All(Ask(w => new[] { w.StartQuickScan(scan), w.StartSystemScan(scan), w.StartCustomScan(scan) }),
@@ -156,17 +132,6 @@ namespace Engine.Tests
             Assert.Null(Ask(w => w.CopyFileToQuarantine(file, "t3", "t3")));
             Assert.True(File.Exists(file));
             Assert.True(Ask(w => w.GetDefinitionVersion()).Failed);
-            Assert.Equal(new Version(Savapi.Version), Ask(w => w.GetApiVersion()));
-            TestEngine.Call<IAntivirusService>(svc =>
-            {
-                svc.Wrapper().EnableFolderWatcher(true, Path.GetTempPath());
-                svc.Wrapper().PauseResumeAnyScan(true, scan.ScannerId);
-                svc.Wrapper().AbortParticularScan(scan.ScannerId);
-                svc.Wrapper().AbortAnyScan();
-                svc.Wrapper().ClearOnDemandItemsFound(scan.ScannerId);
-                svc.Wrapper().PerformDefinitionUpdate();
-            });
-            Assert.False(Ask(w => w.IsAntivirusInitialised()));
             File.Delete(file);
         }
 

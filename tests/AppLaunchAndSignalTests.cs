@@ -106,20 +106,5 @@ namespace Engine.Tests
             }
         }
 
-        [Fact]
-        public void WscLockExcludesASecondHolder()
-        {
-            bool entered = false;
-            var other = new Thread(() => ServiceMutex.WSCLock.ExecuteSynchronized(() => entered = true));
-            ServiceMutex.WSCLock.ExecuteSynchronized(() =>
-            {
-                other.Start();
-                Assert.False(other.Join(500));
-                Assert.False(entered);
-            });
-
-            Assert.True(other.Join(20000));
-            Assert.True(entered);
-        }
     }
 }

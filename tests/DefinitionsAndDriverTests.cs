@@ -30,6 +30,7 @@ namespace Engine.Tests
             Callbacks.AviraDefinitionsError += OnError;
             Callbacks.SDKDownloadProgress += OnProgress;
             Callbacks.SDKDownloadComplete += OnComplete;
+            Callbacks.SDKDownloadError += OnSdkError;
             Callbacks.RebootRequiredReceived += OnReboot;
         }
 
@@ -40,6 +41,7 @@ namespace Engine.Tests
             Callbacks.AviraDefinitionsError -= OnError;
             Callbacks.SDKDownloadProgress -= OnProgress;
             Callbacks.SDKDownloadComplete -= OnComplete;
+            Callbacks.SDKDownloadError -= OnSdkError;
             Callbacks.RebootRequiredReceived -= OnReboot;
         }
 
@@ -92,6 +94,18 @@ namespace Engine.Tests
             Assert.Equal(new object[] { 1.0, "complete" }, _events);
             Assert.Equal(new[] { "engine.dll" }, Directory.GetFiles(sdk).Select(Path.GetFileName));
             Assert.Contains("The licence server refused", LogSince(log));
+        }
+
+        [Fact]
+        public void SdkDownloadWithoutItsSourceReportsTheError()
+        {
+            With("ENGINE_SDK_SOURCE", Path.Combine(NewFolder(), "missing"), () => With("ENGINE_SDK_DIR", NewFolder(), () =>
+            {
+                TestEngine.Call<IAntivirusService>(svc => svc.Wrapper().DownloadAviraSDK(true, AviraSDK.DefinitionUpdateBehaviour.Skip, false));
+                Assert.True(TestEngine.WaitFor(() => _events.Contains("error")));
+            }));
+
+            Assert.DoesNotContain("complete", _events);
         }
 
         [Fact]
@@ -279,6 +293,8 @@ namespace Engine.Tests
         private void OnComplete() => _events.Enqueue("complete");
 
         private void OnError(Exception ex) => _events.Enqueue("error");
+
+        private void OnSdkError(string error, string stackTrace) => _events.Enqueue("error");
 
         private void OnReboot() => _events.Enqueue("reboot");
     }

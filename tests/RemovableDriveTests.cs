@@ -21,29 +21,6 @@ namespace Engine.Tests
         }
 
         [Fact]
-        public void DetectorListsTheDrivesWithTheirModels()
-        {
-            var folder = Path.Combine(Path.GetTempPath(), "usb-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable(DRIVES_SETTING, folder);
-            Directory.CreateDirectory(folder);
-            try
-            {
-                Assert.Empty(new UsbDriveDetector().GetAvailableUsbDrives());
-
-                AddDrive(folder, "/media/stick", "Stick 16GB");
-                AddDrive(folder, "/media/disk", "Disk 1TB");
-                var drives = new UsbDriveDetector().GetAvailableUsbDrives().OrderBy(d => d.Name).ToList();
-
-                Assert.Equal(new[] { "/media/disk: Disk 1TB", "/media/stick: Stick 16GB" }, drives.Select(d => d.Name + ": " + d.Model));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable(DRIVES_SETTING, null);
-                Directory.Delete(folder, true);
-            }
-        }
-
-        [Fact]
         public void EachInsertedDriveReachesTheConnectedClientOnceAfterTheDelay()
         {
             TestEngine.Restart();

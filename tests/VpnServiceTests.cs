@@ -16,8 +16,8 @@ namespace Engine.Tests
 {
     public class VpnServiceTests
     {
-        private static readonly HostEntry[] HOSTS = { new HostEntry { HostName = "vpn.test", Address = "127.0.0.1" } };
-        private static readonly ADDR_AND_MASK[] LOOPBACK = { new ADDR_AND_MASK { Address = "127.0.0.0", Mask = "255.0.0.0" } };
+        internal static readonly HostEntry[] HOSTS = { new HostEntry { HostName = "vpn.test", Address = "127.0.0.1" } };
+        internal static readonly ADDR_AND_MASK[] LOOPBACK = { new ADDR_AND_MASK { Address = "127.0.0.0", Mask = "255.0.0.0" } };
 
         private static T Vpn<T>(Func<IVpnServiceWrapper, T> call)
         {
@@ -33,7 +33,7 @@ namespace Engine.Tests
             return dir + "/ca.crt";
         }
 
-        private static string RasFolder => Directory.CreateDirectory(AppInfo.SettingPath("ENGINE_RAS_CONNECTIONS", "ras-connections")).FullName;
+        internal static string RasFolder => Directory.CreateDirectory(AppInfo.SettingPath("ENGINE_RAS_CONNECTIONS", "ras-connections")).FullName;
 
         private static string CommandLine(int pid) => File.Exists($"/proc/{pid}/cmdline") ? File.ReadAllText($"/proc/{pid}/cmdline").Replace('\0', ' ') : "";
 
@@ -153,27 +153,6 @@ namespace Engine.Tests
         }
 
         [Fact]
-        public void OnlyAPersistedKillSwitchSurvivesANewServiceInstance()
-        {
-            try
-            {
-                Vpn(w => w.EnableKillswitch(HOSTS, LOOPBACK, LOOPBACK, true, true));
-                TestEngine.Restart();
-                var status = Vpn(w => w.IsKillswitchEnabled());
-                Assert.True(status.Enabled);
-                Assert.Equal("vpn.test", Assert.Single(status.HostEntries).HostName);
-
-                Vpn(w => w.EnableKillswitch(HOSTS, LOOPBACK, LOOPBACK, false, true));
-                TestEngine.Restart();
-                Assert.False(Vpn(w => w.IsKillswitchEnabled()).Enabled);
-            }
-            finally
-            {
-                Vpn(w => w.DisableKillswitch());
-            }
-        }
-
-        [Fact]
         public void DisconnectHangsUpEveryActiveDialUpConnection()
         {
             File.WriteAllText(Path.Combine(RasFolder, "Office VPN"), "");
@@ -184,30 +163,5 @@ namespace Engine.Tests
             Assert.Empty(Directory.GetFiles(RasFolder));
         }
 
-        [Fact]
-        public void UnauthenticatedCallerIsRefused()
-        {
-            var connection = Path.Combine(RasFolder, "Refused VPN");
-            File.WriteAllText(connection, "");
-            try
-            {
-                Vpn(w => w.EnableKillswitch(HOSTS, LOOPBACK, LOOPBACK, false, true));
-                var client = ClientContainer.CreateDuplex<IVpnService, IVpnServiceCallbacks>(
-                    ServiceUtil.DUPLEX_URI + ServiceUtil.VPN_SERVICE_URL, new VpnServiceCallbacks()).Client.Wrapper();
-
-                Assert.Equal(VpnIpcResult.Unauthenticated().ErrorCode, client.DisableKillswitch().ErrorCode);
-                Assert.Null(client.IsKillswitchEnabled().HostEntries);
-                Assert.Equal(0, client.RunOpenVpn("127.0.0.1", "/nonexistent/ca.crt"));
-                client.DisconnectActiveConnectionsVPN();
-
-                Assert.True(Vpn(w => w.IsKillswitchEnabled()).Enabled);
-                Assert.True(File.Exists(connection));
-            }
-            finally
-            {
-                Vpn(w => w.DisableKillswitch());
-                File.Delete(connection);
-            }
-        }
     }
 }

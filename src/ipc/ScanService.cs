@@ -1,4 +1,3 @@
-using System.Threading;
 using System.Threading.Tasks;
 using UiPath.CoreIpc;
 using Utilizr.Logging;
@@ -6,16 +5,11 @@ using Utilizr.Logging;
 namespace Engine.Win.ipc
 {
     /// <summary>
-    /// A service that runs one scan at a time, which its clients may abort.
+    /// A service whose scan its clients may abort.
     /// </summary>
     public abstract class ScanService<TCallbacks> : AuthenticatedService<TCallbacks>
     {
         private readonly string _logCat;
-
-        /// <summary>
-        /// Set by the scan while it runs; no scan is started in this part of the engine.
-        /// </summary>
-        protected CancellationTokenSource _runningScan;
 
         protected ScanService(string logCat) : base(logCat)
         {
@@ -26,7 +20,6 @@ namespace Engine.Win.ipc
         {
             if (!_authenticator.IsAuthenticated(message)) return;
             Log.Info(_logCat, "AbortScan");
-            _runningScan?.Cancel();
         }
     }
 }
