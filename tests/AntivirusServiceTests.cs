@@ -2,10 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using AviraLib;
-using Engine.Win;
 using Engine.Win.ipc;
 using Engine.Win.ipc.Antivirus;
-using Utilizr.IPC;
 using Xunit;
 
 namespace Engine.Tests

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using Branding.Desktop;
 using Engine.Win;
 using SSCore.User;
@@ -105,6 +104,5 @@ namespace Engine.Tests
                 EngineProcess.Remove();
             }
         }
-
     }
 }

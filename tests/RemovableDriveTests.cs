@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using Engine.Win.ipc;
 using Engine.Win.ipc.Antivirus;
-using Engine.Win.RemovableDriveWatcher;
 using Utilizr.Info;
 using Xunit;
 

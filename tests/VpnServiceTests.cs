@@ -4,11 +4,9 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using Engine.Win;
 using Engine.Win.ipc;
 using Engine.Win.ipc.VPN;
 using Utilizr.Info;
-using Utilizr.IPC;
 using Utilizr.VPN;
 using Xunit;
 
