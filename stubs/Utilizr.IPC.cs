@@ -8,6 +8,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -48,6 +49,21 @@ namespace Utilizr.IPC
 
     internal static class Pipes
     {
+        private const int MSG_PEEK = 0x2;
+        private const int MSG_DONTWAIT = 0x40;
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern nint recv(nint socket, byte[] buffer, nint length, int flags);
+
+        /// <summary>
+        /// The other end may have closed the pipe before this end's reader has seen it: a peek that
+        /// finds the end of the stream tells so at once.
+        /// </summary>
+        public static bool ServerClosed(PipeStream pipe)
+        {
+            return recv(pipe.SafePipeHandle.DangerousGetHandle(), new byte[1], 1, MSG_PEEK | MSG_DONTWAIT) == 0;
+        }
+
         /// <summary>
         /// The pipe (a Unix socket here) lives in the data directory, so engines with different
         /// data directories do not meet.
@@ -214,7 +230,7 @@ namespace Utilizr.IPC
             {
                 lock (_lock)
                 {
-                    if (_pipe?.IsConnected != true)
+                    if (_pipe?.IsConnected != true || Pipes.ServerClosed(_pipe))
                     {
                         Connect();
                     }

@@ -66,10 +66,10 @@ namespace Engine.Tests
             IpcClients.AVConnected += (s, e) => connected = true;
 
             TestEngine.Restart();
-            Assert.True(TestEngine.WaitFor(() => disconnected));
             bool added = false;
             IpcClients.EndInvoke(IpcClients.Invoke<IAntivirusService>(svc => added = svc.Wrapper().AddFoldersOnDemandExclusions("/srv/ipc-again"), null, false));
 
+            Assert.True(TestEngine.WaitFor(() => disconnected));
             Assert.True(connected);
             Assert.True(added);
         }

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using Engine.Service;
 using Engine.Win.ipc;
-using StreamJsonRpc;
 using Utilizr.Info;
 using Xunit;
 
@@ -54,21 +53,12 @@ namespace Engine.Tests
         }
 
         /// <summary>
-        /// Runs the action against the running engine through IpcClients and waits for it. A client
-        /// learns that its engine went away only when its pipe reports it, so right after an
-        /// in-process restart the first call may still meet the old connection: it is made again.
+        /// Runs the action against the running engine through IpcClients and waits for it.
         /// </summary>
         public static void Call<TService>(Action<TService> action)
         {
             EnsureRunning();
-            try
-            {
-                IpcClients.EndInvoke(IpcClients.Invoke(action, null, false));
-            }
-            catch (AggregateException ex) when (ex.InnerException is ConnectionLostException)
-            {
-                IpcClients.EndInvoke(IpcClients.Invoke(action, null, false));
-            }
+            IpcClients.EndInvoke(IpcClients.Invoke(action, null, false));
         }
 
         public static bool WaitFor(Func<bool> condition, int timeoutMs = 20000)
