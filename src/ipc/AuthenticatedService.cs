@@ -31,4 +31,22 @@ namespace Engine.Win.ipc
             _callbackManager.AddSubscriber(message);
         }
     }
+
+    /// <summary>
+    /// Blocks on an engine service's calls, as its clients make them.
+    /// </summary>
+    public class AuthenticatedServiceWrapper
+    {
+        private IAuthenticatedService _svc;
+
+        public AuthenticatedServiceWrapper(IAuthenticatedService svc)
+        {
+            _svc = svc;
+        }
+
+        public AuthResult Authenticate(string s)
+        {
+            return _svc.Authenticate(s, new Message()).Result;
+        }
+    }
 }

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using UiPath.CoreIpc;
+using Utilizr.IPC;
 using Utilizr.Logging;
 
 namespace Engine.Win.ipc
@@ -20,6 +21,26 @@ namespace Engine.Win.ipc
         {
             if (!_authenticator.IsAuthenticated(message)) return;
             Log.Info(_logCat, "AbortScan");
+        }
+    }
+
+    public interface IScanService : IAuthenticatedService
+    {
+        Task AbortScan(Message message);
+    }
+
+    public class ScanServiceWrapper : AuthenticatedServiceWrapper
+    {
+        private IScanService _svc;
+
+        public ScanServiceWrapper(IScanService svc) : base(svc)
+        {
+            _svc = svc;
+        }
+
+        public void AbortScan()
+        {
+            _svc.AbortScan(new Message()).Wait();
         }
     }
 }

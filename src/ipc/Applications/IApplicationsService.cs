@@ -1,12 +1,7 @@
-using System.Threading.Tasks;
-using UiPath.CoreIpc;
-using Utilizr.IPC;
-
 namespace Engine.Win.ipc.Applications
 {
-    public interface IApplicationsService : IAuthenticatedService
+    public interface IApplicationsService : IScanService
     {
-        Task AbortScan(Message message);
     }
 
     public interface IApplicationsServiceCallbacks

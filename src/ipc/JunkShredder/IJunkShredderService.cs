@@ -1,12 +1,7 @@
-using System.Threading.Tasks;
-using UiPath.CoreIpc;
-using Utilizr.IPC;
-
 namespace Engine.Win.ipc.JunkShredder
 {
-    public interface IJunkShredderService : IAuthenticatedService
+    public interface IJunkShredderService : IScanService
     {
-        Task AbortScan(Message message);
     }
 
     public interface IJunkShredderServiceCallbacks

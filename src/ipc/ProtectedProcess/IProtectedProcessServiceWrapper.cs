@@ -1,20 +1,14 @@
 using UiPath.CoreIpc;
-using Utilizr.IPC;
 
 namespace Engine.Win.ipc.ProtectedProcess
 {
-    public class IProtectedProcessServiceWrapper
+    public class IProtectedProcessServiceWrapper : AuthenticatedServiceWrapper
     {
         private IProtectedProcessService _svc;
 
-        public IProtectedProcessServiceWrapper(IProtectedProcessService svc)
+        public IProtectedProcessServiceWrapper(IProtectedProcessService svc) : base(svc)
         {
             _svc = svc;
-        }
-
-        public AuthResult Authenticate(string s)
-        {
-            return _svc.Authenticate(s, new Message()).Result;
         }
 
         public void UpdateWscState(bool realtime, bool onDemandItemsFound)

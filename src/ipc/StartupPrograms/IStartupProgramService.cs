@@ -1,12 +1,7 @@
-using System.Threading.Tasks;
-using UiPath.CoreIpc;
-using Utilizr.IPC;
-
 namespace Engine.Win.ipc.StartupPrograms
 {
-    public interface IStartupProgramService : IAuthenticatedService
+    public interface IStartupProgramService : IScanService
     {
-        Task AbortScan(Message message);
     }
 
     public interface IStartupProgramServiceCallbacks
