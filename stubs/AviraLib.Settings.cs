@@ -71,7 +71,7 @@ namespace AviraLib
         public static string[] GetOnAccessFileExtensionsCustom() => Get(s => s.OnAccessExtensions).ToArray();
 
         /// <summary>
-        /// The stand-in scanner reads the store on every scan, so there is no selection to refresh.
+        /// No scanner runs here, so there is no selection to refresh.
         /// </summary>
         public static bool SetOnAccessFileExtensionsCustom(string[] extensions, bool refreshScannerSelection) => Change(s => s.OnAccessExtensions = extensions);
 

@@ -174,40 +174,19 @@ namespace AviraLib
         /// </summary>
         public static void BeginDownloadSDK(bool downloadOnly, Action<double, SDKDownloader.SDKStatus> progress, Action<Exception> error, System.Action complete, DefinitionUpdateBehaviour behaviour)
         {
-            AsyncHelper.BeginExecute(() =>
+            BeginDownload(() =>
             {
-                try
+                Download(SdkSource, SdkFolder, progress, SDKDownloader.SDKStatus.DownloadingSdk);
+                if (!downloadOnly && behaviour == DefinitionUpdateBehaviour.Update)
                 {
-                    Download(SdkSource, SdkFolder, progress, SDKDownloader.SDKStatus.DownloadingSdk);
-                    if (!downloadOnly && behaviour == DefinitionUpdateBehaviour.Update)
-                    {
-                        DownloadDefinitions(progress);
-                    }
+                    DownloadDefinitions(progress);
                 }
-                catch (Exception ex)
-                {
-                    error?.Invoke(ex);
-                    return;
-                }
-                complete?.Invoke();
-            });
+            }, error, complete);
         }
 
         public static void UpdateAviraDefinitions(Action<double, SDKDownloader.SDKStatus> progress, Action<Exception> error, System.Action complete)
         {
-            AsyncHelper.BeginExecute(() =>
-            {
-                try
-                {
-                    DownloadDefinitions(progress);
-                }
-                catch (Exception ex)
-                {
-                    error?.Invoke(ex);
-                    return;
-                }
-                complete?.Invoke();
-            });
+            BeginDownload(() => DownloadDefinitions(progress), error, complete);
         }
 
         /// <summary>
@@ -224,6 +203,26 @@ namespace AviraLib
 
         public static void RefetchEngine()
         {
+        }
+
+        /// <summary>
+        /// Runs the download in the background; it ends in either error or complete.
+        /// </summary>
+        private static void BeginDownload(System.Action download, Action<Exception> error, System.Action complete)
+        {
+            AsyncHelper.BeginExecute(() =>
+            {
+                try
+                {
+                    download();
+                }
+                catch (Exception ex)
+                {
+                    error?.Invoke(ex);
+                    return;
+                }
+                complete?.Invoke();
+            });
         }
 
         private static void DownloadDefinitions(Action<double, SDKDownloader.SDKStatus> progress)
