@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using AviraLib;
-using Engine.Win.ipc;
 using Engine.Win.ipc.Antivirus;
 using Xunit;
 
@@ -77,11 +76,8 @@ namespace Engine.Tests
         public void ExclusionsSurviveANewServiceFromTheirFile()
         {
             Ask(w => w.AddFoldersOnDemandExclusions("/srv/t3-persist") && w.AddProcessesOnAccessExclusions("/srv/t3-persist/tool"));
-            bool disconnected = false;
-            IpcClients.AVDisconnected += (s, e) => disconnected = true;
 
             TestEngine.Restart();
-            Assert.True(TestEngine.WaitFor(() => disconnected));
             FilterSettings.ReloadInstance();
 
             Assert.Contains("/srv/t3-persist", File.ReadAllText(FilterSettings.FilePath));

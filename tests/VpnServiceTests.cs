@@ -160,6 +160,5 @@ namespace Engine.Tests
 
             Assert.Empty(Directory.GetFiles(RasFolder));
         }
-
     }
 }
