@@ -6,7 +6,7 @@ namespace Engine.Win
     public static class Constants
     {
         public const string ANTIVIRUS_SERVICE_LOGCAT = "AntivirusService";
-        public const string ANTIVIRUS_SERVICE_AUTHENTICATOR_ID = Engine.Win.ipc.PID.SS_GUID;
+        public static readonly string ANTIVIRUS_SERVICE_AUTHENTICATOR_ID = Engine.Win.ipc.PID.SS_GUID;
         public static readonly string SAFE_FILE_USE_PERSISTED_STORE_PATH = Path.Combine(AppInfo.DataDirectory, "safe_file_notifications.json");
         public const string FAILED_TO_CREATE_GAME_MODE_MONITOR = "Failed to create the game mode monitor";
         public const string ANTIVIRUS_SERVICE_USB_DRIVE_MONITOR_LOGCAT = "UsbDriveMonitor";

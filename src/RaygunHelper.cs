@@ -127,7 +127,10 @@ namespace Engine.Win
                 // Reading the start time can throw for the current process; uptime is then just
                 // left out.
                 try{
-                    log["Uptime"] = (DateTime.Now - Process.GetCurrentProcess().StartTime).ToString(@"hh\:mm\:ss");
+                    using (var process = Process.GetCurrentProcess())
+                    {
+                        log["Uptime"] = (DateTime.Now - process.StartTime).ToString(@"d\.hh\:mm\:ss");
+                    }
                 }catch{
                     //no logging
                 }

@@ -63,8 +63,16 @@ namespace Engine.Win
 
         private static ServiceControllerStatus GetServiceStatus()
         {
-            // Throws if the service is not installed.
-            return new ServiceController(ServiceName).Status;
+            // A service that is not installed counts as stopped.
+            if (!IsInstalled())
+            {
+                return ServiceControllerStatus.Stopped;
+            }
+
+            using (var service = new ServiceController(ServiceName))
+            {
+                return service.Status;
+            }
         }
 
         public static void StartWindowsService(bool forceInstall = false, bool forceNoClientDelay = false, bool openInSystemTrayOnly = true)
@@ -219,6 +227,7 @@ namespace Engine.Win
             catch (Exception ex)
             {
                 Log.Exception(ServiceName, ex);
+                ServiceRestarting.Set();
                 // The exception is logged and rethrown, so the caller still sees it.
                 throw;
             }

@@ -26,6 +26,7 @@ namespace System.Management
     {
         private const string ASSOCIATORS_OF = "ASSOCIATORS OF {";
         private const string PARTITION = ", Partition #0";
+        private const string DISK = @"\\.\PHYSICALDRIVE";
 
         private class Drive
         {
@@ -53,22 +54,24 @@ namespace System.Management
         }
 
         /// <summary>
-        /// A disk's DeviceID is its file name; its one partition's DeviceID adds ", Partition #0".
+        /// A disk's DeviceID is \\.\PHYSICALDRIVE and its file name; its one partition's DeviceID is
+        /// the file name and ", Partition #0". An ASSOCIATORS OF query names either by its object
+        /// path, Class.DeviceID='…' with each backslash doubled.
         /// </summary>
         public IEnumerable<ManagementObject> Get()
         {
             var drives = DriveFiles().Select(f => (Id: Path.GetFileNameWithoutExtension(f), Drive: JsonConvert.DeserializeObject<Drive>(File.ReadAllText(f)))).ToList();
             if (!_query.StartsWith(ASSOCIATORS_OF))
             {
-                return drives.Select(d => new ManagementObject(new Dictionary<string, object> { ["DeviceID"] = d.Id, ["Model"] = d.Drive.Model }));
+                return drives.Select(d => new ManagementObject(new Dictionary<string, object> { ["DeviceID"] = DISK + d.Id, ["Model"] = d.Drive.Model }));
             }
 
             var of = _query.Substring(ASSOCIATORS_OF.Length, _query.IndexOf('}') - ASSOCIATORS_OF.Length);
             if (_query.EndsWith("Win32_DiskDriveToDiskPartition"))
             {
-                return drives.Where(d => d.Id == of).Select(d => new ManagementObject(new Dictionary<string, object> { ["DeviceID"] = d.Id + PARTITION }));
+                return drives.Where(d => of == $"Win32_DiskDrive.DeviceID='{(DISK + d.Id).Replace(@"\", @"\\")}'").Select(d => new ManagementObject(new Dictionary<string, object> { ["DeviceID"] = d.Id + PARTITION }));
             }
-            return drives.Where(d => d.Id + PARTITION == of).Select(d => new ManagementObject(new Dictionary<string, object> { ["Name"] = d.Drive.Name }));
+            return drives.Where(d => of == $"Win32_DiskPartition.DeviceID='{d.Id}{PARTITION}'").Select(d => new ManagementObject(new Dictionary<string, object> { ["Name"] = d.Drive.Name }));
         }
     }
 

@@ -117,6 +117,7 @@ namespace Utilizr.IPC
         private readonly string _pipeName;
         private readonly CancellationTokenSource _closing = new CancellationTokenSource();
         private readonly List<JsonRpc> _connections = new List<JsonRpc>();
+        private Task _accepting;
 
         public ServiceHost(object service, string uri)
         {
@@ -127,7 +128,7 @@ namespace Utilizr.IPC
         public void Open()
         {
             var first = NewPipe();
-            Task.Run(() => AcceptLoop(first));
+            _accepting = Task.Run(() => AcceptLoop(first));
         }
 
         private NamedPipeServerStream NewPipe()
@@ -182,9 +183,13 @@ namespace Utilizr.IPC
             rpc.StartListening();
         }
 
+        /// <summary>
+        /// Returns once the address is released, so that a new host may take it.
+        /// </summary>
         public void Dispose()
         {
             _closing.Cancel();
+            _accepting?.Wait();
             List<JsonRpc> open;
             lock (_connections)
             {

@@ -120,7 +120,7 @@ namespace Engine.Tests
         }
 
         [Fact]
-        public void DriverPresentWithTheOtherVendorsProgramIsAConflict()
+        public void DriverPresentWithTheOtherVendorsProgramIsAConflictUntilThatProgramIsGone()
         {
             var bin = NewFolder("avira-scan");
             OnCleanMachine(() =>
@@ -132,6 +132,11 @@ namespace Engine.Tests
                     Assert.Equal(ErrorTypeFlag.OADriverInstallConflictDetected, result.ErrorFlags);
                     Assert.Contains("Avira", result.ErrorDetail);
                 });
+
+                Assert.True(InstallDriver().Successful);
+                AvOperationResult enable = null;
+                TestEngine.Call<IAntivirusService>(svc => enable = svc.Wrapper().EnableRealtimeScanner(false, false, false));
+                Assert.Equal(ErrorTypeFlag.AntivirusEngineNotInitialised, enable.ErrorFlags);
             });
         }
 

@@ -107,6 +107,22 @@ namespace Engine.Tests
         }
 
         [Fact]
+        public void RestartOfTheEngineNotYetInstalledRunsTheActionThenStartsIt()
+        {
+            try
+            {
+                ServiceUtil.RestartService(EngineProcess.Install, true);
+
+                Assert.True(ServiceUtil.IsRunning());
+                Assert.True(EngineProcess.Reached());
+            }
+            finally
+            {
+                EngineProcess.Remove();
+            }
+        }
+
+        [Fact]
         public void StartTimesOutWhenTheProgramNeverComesUp()
         {
             try

@@ -14,6 +14,8 @@ namespace Engine.Win.RemovableDriveWatcher
 
         private const int NOTIFICATION_DELAY = 10000;
 
+        private readonly object _drivesLock = new object();
+
         public UsbDriveDetector()
         {
             UsbDrives = GetAvailableUsbDrives();
@@ -36,8 +38,8 @@ namespace Engine.Win.RemovableDriveWatcher
             foreach (ManagementObject queryObj in searchAll.Get())
             {
                 var searcher = new ManagementObjectSearcher(
-                    string.Format("ASSOCIATORS OF {{{0}}} WHERE AssocClass = Win32_DiskDriveToDiskPartition",
-                        queryObj["DeviceID"]));
+                    string.Format("ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{0}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition",
+                        queryObj["DeviceID"].ToString().Replace("\\", "\\\\")));
                 var drive = GetFirst(searcher);
 
                 if (drive != null)
@@ -45,7 +47,7 @@ namespace Engine.Win.RemovableDriveWatcher
                     //Get Removable Disk Drive
                     var searcher1 = new ManagementObjectSearcher(
                         string.Format(
-                            "ASSOCIATORS OF {{{0}}} WHERE ResultClass = Win32_LogicalDisk",
+                            "ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{0}'}} WHERE ResultClass = Win32_LogicalDisk",
                             drive["DeviceID"]));
                     var logicalDrive = GetFirst(searcher1);
 
@@ -95,17 +97,19 @@ namespace Engine.Win.RemovableDriveWatcher
 
                 try
                 {
-                    var drives = GetAvailableUsbDrives();
-
-                    var newDrive = drives.FirstOrDefault((d) => !UsbDrives.Any(x => x.Name == d.Name));
-
-                    if (newDrive != null)
+                    lock (_drivesLock)
                     {
-                        OnDriveInserted(newDrive.Name + System.IO.Path.DirectorySeparatorChar, newDrive.Model);
+                        var drives = GetAvailableUsbDrives();
+
+                        var newDrive = drives.FirstOrDefault((d) => !UsbDrives.Any(x => x.Name == d.Name));
+
+                        if (newDrive != null)
+                        {
+                            OnDriveInserted(newDrive.Name + System.IO.Path.DirectorySeparatorChar, newDrive.Model);
+                        }
+
+                        UsbDrives = drives;
                     }
-
-                    UsbDrives = drives;
-
                 }
                 catch (Exception ex)
                 {

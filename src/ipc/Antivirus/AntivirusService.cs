@@ -491,7 +491,7 @@ namespace Engine.Win.ipc.Antivirus
                 {
                     if (!_antivirus.EnableRealtimeScanningUnsafe)
                     {
-                        UnsafeEnableRealtimeScanner(broadcast, true);
+                        UnsafeEnableRealtimeScanner(broadcast, true, hideTrayNotification);
                     }
 
                     UpdateWscState();
@@ -714,9 +714,15 @@ namespace Engine.Win.ipc.Antivirus
 
                                 AsyncHelper.BeginExecute(() =>
                                 {
-                                    restorePath = callbackInstance.Wrapper()
-                                        .QuarantineRemovableDriveItemRestoreCallback(args);
-                                    callbackDone.Set();
+                                    try
+                                    {
+                                        restorePath = callbackInstance.Wrapper()
+                                            .QuarantineRemovableDriveItemRestoreCallback(args);
+                                    }
+                                    finally
+                                    {
+                                        callbackDone.Set();
+                                    }
                                 });
 
                                 callbackDone.WaitOne();
@@ -1642,6 +1648,7 @@ namespace Engine.Win.ipc.Antivirus
                 //driver is installed. return success.
                 if (driverSuccessfullyInstalled && serviceKeyExists)
                 {
+                    _cachedDriverInstallError = null;
                     return AvOperationResult.Success();
                 }
 
@@ -1744,9 +1751,12 @@ namespace Engine.Win.ipc.Antivirus
                 //if this has already been called, it's not done so properly, so we can guarantee there will only ever be one init call. 
                 //_antivirus.Initialize cannot be called to init multiple times in threads
                 Log.Info(logCat, Constants.ANTIVIRUS_SERVICE_ANTIVIRUS_INITIALIZE_WAIT_FOR_INIT_CALL);
-                _initializeDone.SafeWaitOne();
-                Log.Info(logCat, Constants.ANTIVIRUS_SERVICE_ANTIVIRUS_INITIALIZE_INIT_CALL_RETURNED);
-                _initializeDone.Reset();
+                lock (_initializeDone)
+                {
+                    _initializeDone.SafeWaitOne();
+                    Log.Info(logCat, Constants.ANTIVIRUS_SERVICE_ANTIVIRUS_INITIALIZE_INIT_CALL_RETURNED);
+                    _initializeDone.Reset();
+                }
 
                 if (_initialized)
                 {
@@ -2173,9 +2183,17 @@ namespace Engine.Win.ipc.Antivirus
 
                 AsyncHelper.BeginExecute(() =>
                 {
-                    action = callbackInstance.Wrapper().DummyRealtimeScannerFileDetectedCallback(args, action);
-                    callbackDone.Set();
+                    try
+                    {
+                        action = callbackInstance.Wrapper().DummyRealtimeScannerFileDetectedCallback(args, action);
+                    }
+                    finally
+                    {
+                        callbackDone.Set();
+                    }
                 });
+
+                callbackDone.WaitOne();
             }
             catch (Exception ex)
             {
