@@ -184,7 +184,8 @@ namespace Utilizr.IPC
         }
 
         /// <summary>
-        /// Returns once the address is released, so that a new host may take it.
+        /// Waits for the accept loop to release its waiting pipe, so that a late release cannot
+        /// remove the address that a new host has taken since.
         /// </summary>
         public void Dispose()
         {
