@@ -48,14 +48,12 @@ namespace Engine.Win.ipc.Antivirus
         {
             // Result blocks until initialisation finishes. A failure surfaces as an
             // AggregateException, not through the returned result.
-            var x = _svc.InitializeAntivirusSDK(initInfo, new Message()).Result;
-            return x;
+            return _svc.InitializeAntivirusSDK(initInfo, new Message()).Result;
         }
 
         public AvOperationResult ReloadAntivirusSDKWithDriverInstall()
         {
-            var y = _svc.ReloadAntivirusSDKWithDriverInstall(new Message()).Result;
-            return y;
+            return _svc.ReloadAntivirusSDKWithDriverInstall(new Message()).Result;
         }
 
         public void TestReloadAntivirusEngine()
@@ -68,8 +66,7 @@ namespace Engine.Win.ipc.Antivirus
         /// </summary>
         public bool IsAntivirusInitialised()
         {
-            var x = _svc.IsAntivirusInitialised().Result;
-            return x;
+            return _svc.IsAntivirusInitialised().Result;
         }
 
         /// <summary>
@@ -78,8 +75,7 @@ namespace Engine.Win.ipc.Antivirus
         /// </summary>
         public AvOperationResult EnableRealtimeScanner(bool broadcast, bool hideTrayNotification, bool validateAgainstAutostart)
         {
-            var x = _svc.EnableRealtimeScanner(broadcast, hideTrayNotification, validateAgainstAutostart, new Message()).Result;
-            return x;
+            return _svc.EnableRealtimeScanner(broadcast, hideTrayNotification, validateAgainstAutostart, new Message()).Result;
         }
 
         /// <summary>
@@ -88,26 +84,22 @@ namespace Engine.Win.ipc.Antivirus
         /// </summary>
         public AvOperationResult PauseRealtimeScanner(bool broadcast, bool forUpdate, bool suppressWscUpdate)
         {
-            var x = _svc.PauseRealtimeScanner(broadcast, forUpdate, suppressWscUpdate, new Message()).Result;
-            return x;
+            return _svc.PauseRealtimeScanner(broadcast, forUpdate, suppressWscUpdate, new Message()).Result;
         }
 
         public bool IsRealtimeEnabled()
         {
-            var x = _svc.IsRealtimeEnabled().Result;
-            return x;
+            return _svc.IsRealtimeEnabled().Result;
         }
 
         public bool HasQuarantineItems()
         {
-            var x = _svc.HasQuarantineItems(new Message()).Result;
-            return x;
+            return _svc.HasQuarantineItems(new Message()).Result;
         }
 
         public QuarantineItem[] GetQuarantineItems()
         {
-            var x = _svc.GetQuarantineItems(new Message()).Result;
-            return x;
+            return _svc.GetQuarantineItems(new Message()).Result;
         }
 
         /// <summary>
@@ -116,14 +108,12 @@ namespace Engine.Win.ipc.Antivirus
         /// </summary>
         public bool DeleteQuarantineItems(List<QuarantineItem> items)
         {
-            var x = _svc.DeleteQuarantineItems(items, new Message()).Result;
-            return x;
+            return _svc.DeleteQuarantineItems(items, new Message()).Result;
         }
 
         public bool DeleteQuarantineItem(QuarantineItem item)
         {
-            var x = _svc.DeleteQuarantineItem(item, new Message()).Result;
-            return x;
+            return _svc.DeleteQuarantineItem(item, new Message()).Result;
         }
 
         /// <summary>
@@ -132,14 +122,12 @@ namespace Engine.Win.ipc.Antivirus
         /// </summary>
         public bool RestoreQuarantineItems(List<QuarantineItem> items, string userDesktopPath)
         {
-            var x = _svc.RestoreQuarantineItems(items, userDesktopPath, new Message()).Result;
-            return x;
+            return _svc.RestoreQuarantineItems(items, userDesktopPath, new Message()).Result;
         }
 
         public bool RestoreQuarantineItem(QuarantineItem item, string userDesktopPath)
         {
-            var x = _svc.RestoreQuarantineItem(item, userDesktopPath, new Message()).Result;
-            return x;
+            return _svc.RestoreQuarantineItem(item, userDesktopPath, new Message()).Result;
         }
 
         /// <summary>
@@ -148,14 +136,12 @@ namespace Engine.Win.ipc.Antivirus
         /// </summary>
         public List<QuarantineResult> MoveFilesToQuarantine(List<MoveQuarantineArgs> files)
         {
-            var x = _svc.MoveFilesToQuarantine(files, new Message()).Result;
-            return x;
+            return _svc.MoveFilesToQuarantine(files, new Message()).Result;
         }
 
         public QuarantineResult MoveFileToQuarantine(MoveQuarantineArgs file)
         {
-            var x = _svc.MoveFileToQuarantine(file, new Message()).Result;
-            return x;
+            return _svc.MoveFileToQuarantine(file, new Message()).Result;
         }
 
         /// <summary>
@@ -164,32 +150,27 @@ namespace Engine.Win.ipc.Antivirus
         /// </summary>
         public QuarantineItem CopyFileToQuarantine(string file, string threatName, string threatType)
         {
-            var x = _svc.CopyFileToQuarantine(file, threatName, threatType, new Message()).Result;
-            return x;
+            return _svc.CopyFileToQuarantine(file, threatName, threatType, new Message()).Result;
         }
 
         public AvOperationResult StartSystemScan(OnDemandScanInfo scanInfo)
         {
-            var x = _svc.StartSystemScan(scanInfo, new Message()).Result;
-            return x;
+            return _svc.StartSystemScan(scanInfo, new Message()).Result;
         }
 
         public AvOperationResult StartQuickScan(OnDemandScanInfo scanInfo)
         {
-            var x = _svc.StartQuickScan(scanInfo, new Message()).Result;
-            return x;
+            return _svc.StartQuickScan(scanInfo, new Message()).Result;
         }
 
         public AvOperationResult StartCustomScan(OnDemandScanInfo scanInfo)
         {
-            var x = _svc.StartCustomScan(scanInfo, new Message()).Result;
-            return x;
+            return _svc.StartCustomScan(scanInfo, new Message()).Result;
         }
 
         public bool OnDemandItemsFound()
         {
-            var x = _svc.OnDemandItemsFound().Result;
-            return x;
+            return _svc.OnDemandItemsFound().Result;
         }
 
         public void AbortAnyScan()
@@ -257,8 +238,7 @@ namespace Engine.Win.ipc.Antivirus
 
         public AvOperationResult InstallOnAccessDriver()
         {
-            var x = _svc.InstallOnAccessDriver(new Message()).Result;
-            return x;
+            return _svc.InstallOnAccessDriver(new Message()).Result;
         }
 
         //JDIonDemand
@@ -292,23 +272,19 @@ namespace Engine.Win.ipc.Antivirus
         }
         public string[] GetOnDemandFileExtensionsCustom()
         {
-            var x = _svc.GetOnDemandFileExtensionsCustom(new Message()).Result;
-            return x;
+            return _svc.GetOnDemandFileExtensionsCustom(new Message()).Result;
         }
         public bool SetOnDemandFileExtensionsCustom(string[] extensions)
         {
-            var x = _svc.SetOnDemandFileExtensionsCustom(extensions, new Message()).Result;
-            return x;
+            return _svc.SetOnDemandFileExtensionsCustom(extensions, new Message()).Result;
         }
         public bool SetOnDemandFileExtensionSelection(ScanFileExtensionSelection selection)
         {
-            var x = _svc.SetOnDemandFileExtensionSelection(selection, new Message()).Result;
-            return x;
+            return _svc.SetOnDemandFileExtensionSelection(selection, new Message()).Result;
         }
         public ScanFileExtensionSelection GetOnDemandFileExtensionSelection()
         {
-            var x = _svc.GetOnDemandFileExtensionSelection(new Message()).Result;
-            return x;
+            return _svc.GetOnDemandFileExtensionSelection(new Message()).Result;
         }
 
         //JDIonAccess
@@ -370,8 +346,7 @@ namespace Engine.Win.ipc.Antivirus
         }
         public string[] GetOnAccessFileExtensionsCustom()
         {
-            var x = _svc.GetOnAccessFileExtensionsCustom(new Message()).Result;
-            return x;
+            return _svc.GetOnAccessFileExtensionsCustom(new Message()).Result;
         }
         /// <summary>
         /// refreshScannerSelection is passed through. Whether the running scanner reloads its
@@ -379,13 +354,11 @@ namespace Engine.Win.ipc.Antivirus
         /// </summary>
         public bool SetOnAccessFileExtensionsCustom(string[] extensions, bool refreshScannerSelection)
         {
-            var x = _svc.SetOnAccessFileExtensionsCustom(extensions, refreshScannerSelection, new Message()).Result;
-            return x;
+            return _svc.SetOnAccessFileExtensionsCustom(extensions, refreshScannerSelection, new Message()).Result;
         }
         public bool SetOnAccessFileExtensionSelection(ScanFileExtensionSelection selection)
         {
-            var x = _svc.SetOnAccessFileExtensionSelection(selection, new Message()).Result;
-            return x;
+            return _svc.SetOnAccessFileExtensionSelection(selection, new Message()).Result;
         }
 
         public void SetScanCompleteNotifyFilter(string[] pathFilter, string[] extensionFilter)
@@ -395,19 +368,16 @@ namespace Engine.Win.ipc.Antivirus
 
         public ScanFileExtensionSelection GetOnAccessFileExtensionSelection()
         {
-            var x = _svc.GetOnAccessFileExtensionSelection(new Message()).Result;
-            return x;
+            return _svc.GetOnAccessFileExtensionSelection(new Message()).Result;
         }
 
         public bool SetOnAccessDefaultDetectedAction(PELSAREXScanAction action)
         {
-            var x = _svc.SetOnAccessDefaultDetectedAction(action, new Message()).Result;
-            return x;
+            return _svc.SetOnAccessDefaultDetectedAction(action, new Message()).Result;
         }
         public PELSAREXScanAction GetOnAccessDefaultDetectedAction()
         {
-            var x = _svc.GetOnAccessDefaultDetectedAction(new Message()).Result;
-            return x;
+            return _svc.GetOnAccessDefaultDetectedAction(new Message()).Result;
         }
         public void StopPSVCForUpdates()
         {
@@ -415,8 +385,7 @@ namespace Engine.Win.ipc.Antivirus
         }
         public AvOperationResult SetOnAccessApcEnabled(bool enable)
         {
-            var x = _svc.SetOnAccessApcEnabled(enable, new Message()).Result;
-            return x;
+            return _svc.SetOnAccessApcEnabled(enable, new Message()).Result;
         }
         public void RefreshApcKey()
         {
@@ -424,18 +393,15 @@ namespace Engine.Win.ipc.Antivirus
         }
         public AvOperationResult SetOnDemandApcEnabled(bool enable)
         {
-            var x = _svc.SetOnDemandApcEnabled(enable, new Message()).Result;
-            return x;
+            return _svc.SetOnDemandApcEnabled(enable, new Message()).Result;
         }
         public AvOperationResult SetOnAccessScanArchives(bool value)
         {
-            var x = _svc.SetOnAccessScanArchives(value, new Message()).Result;
-            return x;
+            return _svc.SetOnAccessScanArchives(value, new Message()).Result;
         }
         public AvOperationResult SetVerboseLoggingEnabled(bool value)
         {
-            var x = _svc.SetVerboseLoggingEnabled(value, new Message()).Result;
-            return x;
+            return _svc.SetVerboseLoggingEnabled(value, new Message()).Result;
         }
         public void RefreshApcMax()
         {
@@ -459,13 +425,11 @@ namespace Engine.Win.ipc.Antivirus
         }
         public bool SetDefinitionUpdateInterval(DefinitionUpdateInterval interval)
         {
-            var x = _svc.SetDefinitionUpdateInterval(interval, new Message()).Result;
-            return x;
+            return _svc.SetDefinitionUpdateInterval(interval, new Message()).Result;
         }
         public AvOperationResult SetAutostartRealtimeScanner(bool value)
         {
-            var x = _svc.SetAutostartRealtimeScanner(value, new Message()).Result;
-            return x;
+            return _svc.SetAutostartRealtimeScanner(value, new Message()).Result;
         }
         /// <summary>
         /// The auth result comes back as it is. Any checks on the secret string are made on the
@@ -473,8 +437,7 @@ namespace Engine.Win.ipc.Antivirus
         /// </summary>
         public Utilizr.IPC.AuthResult Authenticate(string s)
         {
-            var x = _svc.Authenticate(s, new Message()).Result;
-            return x;
+            return _svc.Authenticate(s, new Message()).Result;
         }
         public void RefreshWscState()
         {
@@ -542,8 +505,7 @@ namespace Engine.Win.ipc.Antivirus
         /// </summary>
         public PELSAREXScanAction DummyRealtimeScannerFileDetectedCallback(ScanItemFoundArgs args, PELSAREXScanAction defaultAction)
         {
-            var x = _cb.DummyRealtimeScannerFileDetectedCallback(args, defaultAction).Result;
-            return x;
+            return _cb.DummyRealtimeScannerFileDetectedCallback(args, defaultAction).Result;
         }
 
         /// <summary>
@@ -552,8 +514,7 @@ namespace Engine.Win.ipc.Antivirus
         /// </summary>
         public PELSAREXScanAction RealtimeScannerFileDetectedCallback(ScanItemFoundArgs args, int timeLimit)
         {
-            var x = _cb.RealtimeScannerFileDetectedCallback(args, timeLimit).Result;
-            return x;
+            return _cb.RealtimeScannerFileDetectedCallback(args, timeLimit).Result;
         }
 
         public void BroadcastRealtimeStateFromService(bool isRealtimeEnabled, bool hideNotification, AvOperationResult resultInfo)
@@ -600,8 +561,7 @@ namespace Engine.Win.ipc.Antivirus
         /// </summary>
         public string QuarantineRemovableDriveItemRestoreCallback(QuarantineRemovableDriveItemRestoreEventArgs args)
         {
-            var x = _cb.QuarantineRemovableDriveItemRestoreCallback(args).Result;
-            return x;
+            return _cb.QuarantineRemovableDriveItemRestoreCallback(args).Result;
         }
 
         public void DefinitionUpdateStartedCallback()
