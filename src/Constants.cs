@@ -31,9 +31,9 @@ namespace Engine.Win
         public const string ANTIVIRUS_SERVICE_ENABLE_OA_AUTOSTART_OFF_LOG = "Realtime scanner autostart is off, not enabling";
 
         public const string ANTIVIRUS_SERVICE_QUARANTINE_DELETE_LOG = "Quarantine";
-        public const string ANTIVIRUS_SERVICE_QUARANTINE_DELETE_FIL_EOPERATION_FAILED = "Failed to delete quarantined file ";
+        public const string ANTIVIRUS_SERVICE_QUARANTINE_DELETE_FILE_OPERATION_FAILED = "Failed to delete quarantined file ";
         public const string ANTIVIRUS_SERVICE_QUARANTINE_DELETE_FAILED = "Quarantine operation failed";
-        public const string ANTIVIRUS_SERVICE_QUARANTINE_RESTORE_FILE_EOPERATION_FAILED_LOG = "Failed to restore quarantined file ";
+        public const string ANTIVIRUS_SERVICE_QUARANTINE_RESTORE_FILE_OPERATION_FAILED_LOG = "Failed to restore quarantined file ";
 
         public const string ANTIVIRUS_SERVICE_RUN_REMEDIATION_LOGCAT = "Remediation";
         public const string ANTIVIRUS_SERVICE_ON_DEMAND_SCANNER_IN_PROGRESS = "An on-demand scan is already in progress";
@@ -70,7 +70,7 @@ namespace Engine.Win
         public const string ANTIVIRUS_SERVICE_ANTIVIRUS_INITIALIZE_MISSING_VDF_MESSAGE = "The virus definition files are missing";
         public const string ANTIVIRUS_SERVICE_ANTIVIRUS_INITIALIZE_PERFORMING_OA_INIT = "Installing the on-access driver on initialisation";
         public const string ANTIVIRUS_SERVICE_ANTIVIRUS_INITIALIZE_SKIPPING_OA_INIT = "Free scan trial, skipping the on-access driver";
-        public const string ANTIVIRUS_SERVICE_ETTINGS_RELOAD_FAILED = "Settings reload failed, verbose logging: {0}, scan archives: {1}, scan cloud files: {2}";
+        public const string ANTIVIRUS_SERVICE_SETTINGS_RELOAD_FAILED = "Settings reload failed, verbose logging: {0}, scan archives: {1}, scan cloud files: {2}";
         public const string ANTIVIRUS_SERVICE_ANTIVIRUS_CLASS_INITIALISE_LOG = "Creating the antivirus engine";
         public const string ANTIVIRUS_SERVICE_ANTIVIRUS_CLASS_INITIALISE_REGISTER_OA_DRIVER_ERROR_HANDLER = "Registering the on-access driver error handler";
         public const string ANTIVIRUS_SERVICE_ANTIVIRUS_INITIALIZE_INITIAL_LOG = "Initialising the antivirus engine";

@@ -657,7 +657,7 @@ namespace Engine.Win.ipc.Antivirus
                     catch (Exception ex)
                     {
                         success = false;
-                        Log.Exception(Constants.ANTIVIRUS_SERVICE_QUARANTINE_DELETE_LOG, ex, Constants.ANTIVIRUS_SERVICE_QUARANTINE_DELETE_FIL_EOPERATION_FAILED + item.OriginalPath);
+                        Log.Exception(Constants.ANTIVIRUS_SERVICE_QUARANTINE_DELETE_LOG, ex, Constants.ANTIVIRUS_SERVICE_QUARANTINE_DELETE_FILE_OPERATION_FAILED + item.OriginalPath);
                     }
                     finally
                     {
@@ -741,7 +741,7 @@ namespace Engine.Win.ipc.Antivirus
                     {
                         failCounter++;
                         success = false;
-                        Log.Exception(Constants.ANTIVIRUS_SERVICE_QUARANTINE_DELETE_LOG, ex, Constants.ANTIVIRUS_SERVICE_QUARANTINE_RESTORE_FILE_EOPERATION_FAILED_LOG + item.OriginalPath);
+                        Log.Exception(Constants.ANTIVIRUS_SERVICE_QUARANTINE_DELETE_LOG, ex, Constants.ANTIVIRUS_SERVICE_QUARANTINE_RESTORE_FILE_OPERATION_FAILED_LOG + item.OriginalPath);
                     }
                     finally
                     {
@@ -1820,7 +1820,7 @@ namespace Engine.Win.ipc.Antivirus
                 }
                 catch (Exception ex)
                 {
-                    Log.Exception(logCat, ex, Constants.ANTIVIRUS_SERVICE_ETTINGS_RELOAD_FAILED, Settings.Instance.EnableVerboseLogging, Settings.Instance.OnAccessScannerScanArchives, Settings.Instance.OnAccessScanCloudFiles);
+                    Log.Exception(logCat, ex, Constants.ANTIVIRUS_SERVICE_SETTINGS_RELOAD_FAILED, Settings.Instance.EnableVerboseLogging, Settings.Instance.OnAccessScannerScanArchives, Settings.Instance.OnAccessScanCloudFiles);
                 }
 
                 apcUserInfo = new ApcHelperUserInfo
