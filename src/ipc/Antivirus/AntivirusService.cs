@@ -248,14 +248,14 @@ namespace Engine.Win.ipc.Antivirus
                 Log.Info(_logCat, Constants.INITIALIZE_SDK_STARTED);
                 _engineReloading.SafeWaitOne();
                 Log.Info(_logCat, Constants.INITIALIZE_SDK_IS_RELOADING_GRACE);
-                var isInitialized = Initialize();
-                if (isInitialized.HasError)
+                var initializeResult = Initialize();
+                if (initializeResult.HasError)
                 {
                     Log.Info(_logCat, Constants.INITIALIZE_SDK_INITIALIZE_ISSUE);
-                    return isInitialized;
+                    return initializeResult;
                 }
 
-                Log.Info(_logCat, string.Format(Constants.INITIALIZE_SDK_FINISHED_INITIALISE, isInitialized.Successful));
+                Log.Info(_logCat, string.Format(Constants.INITIALIZE_SDK_FINISHED_INITIALISE, initializeResult.Successful));
                 try
                 {
                     if (initInfo.EnableRealtime && !await IsRealtimeEnabled())
@@ -385,7 +385,7 @@ namespace Engine.Win.ipc.Antivirus
         /// When the user enables OA on the client, we want to make sure the same driver is installed as when updating
         /// via the normal update process. This method ensures this.
         /// </summary>
-        public async Task<AvOperationResult> ReloadAntivirusSDKWithDriverInstall(Message mesage)
+        public async Task<AvOperationResult> ReloadAntivirusSDKWithDriverInstall(Message message)
         {
             DriverState.ReloadInstance();
             Account.ReloadInstance();
