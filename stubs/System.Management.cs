@@ -75,10 +75,6 @@ namespace System.Management
         }
     }
 
-    public class ManagementOperationObserver
-    {
-    }
-
     public class ConnectionOptions
     {
         public bool EnablePrivileges { get; set; }

@@ -37,19 +37,19 @@ namespace Engine.Win.RemovableDriveWatcher
             var searchAll = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
             foreach (ManagementObject queryObj in searchAll.Get())
             {
-                var searcher = new ManagementObjectSearcher(
+                var partitionSearcher = new ManagementObjectSearcher(
                     string.Format("ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{0}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition",
                         queryObj["DeviceID"].ToString().Replace("\\", "\\\\")));
-                var drive = GetFirst(searcher);
+                var partition = GetFirst(partitionSearcher);
 
-                if (drive != null)
+                if (partition != null)
                 {
                     //Get Removable Disk Drive
-                    var searcher1 = new ManagementObjectSearcher(
+                    var logicalDiskSearcher = new ManagementObjectSearcher(
                         string.Format(
                             "ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{0}'}} WHERE ResultClass = Win32_LogicalDisk",
-                            drive["DeviceID"]));
-                    var logicalDrive = GetFirst(searcher1);
+                            partition["DeviceID"]));
+                    var logicalDrive = GetFirst(logicalDiskSearcher);
 
                     if (logicalDrive != null)
                     {
@@ -66,8 +66,6 @@ namespace Engine.Win.RemovableDriveWatcher
         public void SubscribeToInsertion()
         {
             // watch for usb drives
-            var watcher = new ManagementOperationObserver();
-
             var options = new ConnectionOptions();
             options.EnablePrivileges = true;
             var scope = new ManagementScope("root\\CIMV2", options);
@@ -75,23 +73,23 @@ namespace Engine.Win.RemovableDriveWatcher
             query.EventClassName = "__InstanceCreationEvent";
             query.WithinInterval = new TimeSpan(0, 0, 1);
             query.Condition = @"TargetInstance ISA 'Win32_DiskDrive'";
-            var etv = new ManagementEventWatcher(scope, query);
+            var watcher = new ManagementEventWatcher(scope, query);
 
             try
             {
-                etv.EventArrived += new EventArrivedEventHandler(DriveInsertEvent);
-                etv.Start();
+                watcher.EventArrived += DriveInsertEvent;
+                watcher.Start();
             }
             catch (Exception ex)
             {
                 Log.Exception(ex);
-                etv.Stop();
+                watcher.Stop();
             }
         }
 
         private void DriveInsertEvent(object sender, EventArrivedEventArgs e)
         {
-            AsyncHelper.BeginExecute(new Utilizr.Async.Action(() =>
+            AsyncHelper.BeginExecute(() =>
             {
                 Sleeper.Sleep(NOTIFICATION_DELAY);
 
@@ -115,7 +113,7 @@ namespace Engine.Win.RemovableDriveWatcher
                 {
                     Log.Exception(ex);
                 }
-            }), null, false);
+            }, null, false);
         }
 
         protected virtual void OnDriveInserted(string path, string model)
