@@ -99,7 +99,7 @@ namespace Engine.Win.ipc
 
         public static IAsyncResult Invoke<TService>(Action<TService> action, AsyncCallback callback = null, bool startService = true, bool waitForUnlock = false, bool throwOnServiceStartTimeout = false)
         {
-            return Utilizr.Async.AsyncHelper.BeginExecute(new Utilizr.Async.Action(() =>
+            return Utilizr.Async.AsyncHelper.BeginExecute(() =>
             {
                 Log.Info("IpcClients.Invoke: " + typeof(TService).Name);
                 if (_lockService)
@@ -115,7 +115,7 @@ namespace Engine.Win.ipc
                     client = ServiceForClient<TService>(startService, throwOnServiceStartTimeout);
                 }
                 action(client);
-            }), callback, true);
+            }, callback, true);
         }
 
         public static void EndInvoke(IAsyncResult result)
@@ -446,7 +446,7 @@ namespace Engine.Win.ipc
                 }
 
                 _urlBlockerAuthDone.SafeWaitOne(10000);
-                return (_urlService.Client);
+                return _urlService.Client;
             }
         }
         #endregion
