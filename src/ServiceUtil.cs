@@ -85,13 +85,13 @@ namespace Engine.Win
             {
                 List<string> installer_args = new List<string>() { "-install" };
 
-                string driver = System.IO.Path.Combine(AppInfo.AppDirectory, ServiceName + ".exe");
+                string servicePath = System.IO.Path.Combine(AppInfo.AppDirectory, ServiceName + ".exe");
 
                 // Elevation is requested only when the caller is not already an administrator.
                 bool elevate = !(new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator));
 
 
-                var res = Utilizr.Shell.Exec("\"" + driver + "\"", null, elevate, installer_args.ToArray());
+                var res = Utilizr.Shell.Exec("\"" + servicePath + "\"", null, elevate, installer_args.ToArray());
                 Log.Info("Service install result", $"Service install finished with exit code {res.ExitCode}");
             }
 
