@@ -200,7 +200,7 @@ namespace Engine.Win.ipc.Antivirus
         }
 
         /// <summary>
-        /// pid is passed through as given; the shown code does no checks on it.
+        /// pid is passed through as given, without checks.
         /// </summary>
         public bool SetIdentity(int pid)
         {
